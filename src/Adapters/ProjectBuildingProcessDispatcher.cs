@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using FunctionalProgramming;
 using MessageBus;
 using MessageBus.MessageHeaders;
-using JalmenexGaltenix.Messages.Events;
+using JalmenexAlta.Messages.Events;
 using ProjectBuilding.Application;
 using ProjectBuilding.Application.Domain.Events;
 using ProjectBuilding.Application.Messages;
