@@ -13,7 +13,13 @@ namespace ProjectBuilding.Tests;
 /// <summary>Joins the module as the host does: the stub bus, a footer, error and log agents, the code generator stand-in.</summary>
 internal sealed class TestHost
 {
-    static TestHost() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TempFolder());
+    private static readonly string Root = Directory.CreateTempSubdirectory("projectbuilding-").FullName;
+
+    static TestHost()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TempFolder());
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
+    }
 
     public readonly ConcurrentQueue<AddMessageToFooter> Footer = new();
     public readonly ConcurrentQueue<Exception>          Errors = new();
@@ -51,7 +57,7 @@ internal sealed class TestHost
         return new MessageHeader(new ResultChannel(source));
     }
 
-    public static string TempFolder() => Directory.CreateTempSubdirectory("projectbuilding-").FullName;
+    public static string TempFolder() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
 
     /// <summary>A project folder with its bin/build.bat; returns the project file's path.</summary>
     public static string ProjectFolder(string buildScript = "\"$1\" \"$2\" \"$3\"")
