@@ -14,8 +14,8 @@ namespace ProjectBuilding.Infrastructure;
 /// </summary>
 public sealed class ProjectBuildingModule
 {
-    private readonly CompilerLogger       _compilerLogger;
-    private readonly CodeGenerationLogger _codeGenerationLogger;
+    private readonly CompilerLogger                   _compilerLogger;
+    private readonly CodeGenerationLogger             _codeGenerationLogger;
     private readonly ProjectBuildingProcessDispatcher _dispatcher;
 
     public ProjectBuildingModule(IMessageBus messageBus, IAgent<Exception> errorHandler, IAgent<LogMessage> logAgent,
@@ -28,8 +28,8 @@ public sealed class ProjectBuildingModule
         var compileProjectService = new CompileProjectService(new DeleteDirectory(), new SaveFileToDirectory(),
                                                               new RunCompiler(messageBus, commandLine), _compilerLogger);
         _dispatcher = new ProjectBuildingProcessDispatcher(new ChangeCodeGenerationTargetService(codeGenerator), codeGenerator,
-                                                              compileProjectService, errorHandler, _compilerLogger,
-                                                              new DomainHandlers(), new CancellationAgent());
+                                                           compileProjectService, errorHandler, _compilerLogger,
+                                                           new DomainHandlers(), new CancellationAgent());
         MessageAdapter = new MessageAdapter(errorHandler, _dispatcher,
                                             new GenerateProjectRevisionService(new ComputeHashService()));
     }

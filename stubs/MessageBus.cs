@@ -28,7 +28,7 @@ namespace MessageBus
 
         protected void RegisterCommandHandler<T>(Func<T, Task> handler) => _handlers[typeof(T)] = m => handler((T)m);
 
-        protected void RegisterEventHandler<T>(Func<T, Task> handler) => _handlers[typeof(T)] = m => handler((T)m);
+        protected void RegisterEventHandler<T>(Func<T, Task> handler) => RegisterCommandHandler(handler);
 
         /// <summary>Gets any exception that a handler throws.</summary>
         public abstract Task UnhandledError(Exception exception);
