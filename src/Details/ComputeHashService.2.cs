@@ -26,7 +26,7 @@ public class ComputeHashService : Application.IComputeHashService
                         // Sorting by name removes dependence on input order; the type name is
                         // written first so equal names of different kinds still differ.
                         components
-                        .OrderBy((component) => component.Name)
+                        .OrderBy((component) => component.Name, StringComparer.Ordinal)
                         .ForEach((component) => WriteProjectComponent(tuple.binaryWriter, component));
                     })
                     .Tap((tuple) => tuple.binaryWriter.Flush())

@@ -31,7 +31,7 @@ public class ComputeHashService : IComputeHashService
             .ThrowIfNone<InvalidOperationException>()
             .Bind(components =>
                 new MemoryStream().Using(memoryStream => new BinaryWriter(memoryStream, Encoding.UTF8).Using(binaryWriter => Prelude.Some((memoryStream, binaryWriter))
-                            .Tap(tuple => components.OrderBy(component => component.Name).ForEach(component => WriteProjectComponent(tuple.binaryWriter, component)))
+                            .Tap(tuple => components.OrderBy(component => component.Name, StringComparer.Ordinal).ForEach(component => WriteProjectComponent(tuple.binaryWriter, component)))
                             .Tap(tuple => tuple.binaryWriter.Flush())
                             .Tap(tuple => tuple.memoryStream.Position = 0)
                             .Map(tuple => SHA256.Create().Using(sha256 => sha256.ComputeHash(tuple.memoryStream)))
