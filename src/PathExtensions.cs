@@ -18,8 +18,7 @@ public sealed class PathExtensions
         {
             // The Create option makes the roaming application data root exist before it is used.
             var folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
-            var path = Path.Combine(folder, CompanyName, ProductName, ProductVersion);
-            return path;
+            return Path.Combine(folder, CompanyName, ProductName, ProductVersion);
         }
     }
 
